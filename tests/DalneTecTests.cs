@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using static com.torvinex.network.NetworkCallCancelledReason;
 
@@ -49,7 +50,7 @@ public class DalneTecTests : NetworkListener
 
     private static INetworkCall Send(DalneTec network, string payload, Listener listener)
     {
-        return network.Send(new ClientServerMessageHeader(), Encoding.UTF8.GetBytes(payload), listener);
+        return network.Send(new ClientServerMessageHeader { tokenid = payload }, Encoding.UTF8.GetBytes(payload), listener);
     }
 
     private static TcpListener Listen(out int port)
@@ -110,7 +111,7 @@ public class DalneTecTests : NetworkListener
         INetworkCall call = Send(network, "one", null);
         Assert.True(network.FlushCallsBlocking(0.01f)); // Sent, not answered
         server.AcceptTcpClient().Close();
-        network.FlushCallsBlocking(5, true); // Retried once, then never answered
+        Task.Factory.StartNew(() => network.FlushCallsBlocking(5, true), TaskCreationOptions.LongRunning).Wait(); // Retried, never answered, on a new thread
         Assert.Equal(DisconnectedBeforeReceivedReply, call.CancelledReason);
         Assert.Equal(new[] { "connected", "close for retry", "connected after retry", "disconnected", "TIMEOUT" }, events);
 

@@ -74,12 +74,12 @@ namespace com.torvinex.network
 
         private void EnsureTokenName()
         {
+            if (sb == null)
+            {
+                sb = new StringBuilder();
+            }
             if (String.IsNullOrEmpty(header.tokenid))
             {
-                if (sb == null)
-                {
-                    sb = new StringBuilder();
-                }
                 string responseListenerName = responseListener != null ? responseListener.GetType().Name : "unknown";
                 DateTime now = DateTime.UtcNow;
 
