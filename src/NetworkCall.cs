@@ -81,12 +81,11 @@ namespace com.torvinex.network
             if (String.IsNullOrEmpty(header.tokenid))
             {
                 string responseListenerName = responseListener != null ? responseListener.GetType().Name : "unknown";
-                DateTime now = DateTime.UtcNow;
 
                 sb.Length = 0;
                 sb.Append(responseListenerName);
                 sb.Append('-').Append(uid);
-                sb.Append('-').Append(now.Ticks);
+                sb.Append('-').Append(DateTime.UtcNow.Ticks);
 
                 header.tokenid = sb.ToString();
             }
@@ -102,8 +101,7 @@ namespace com.torvinex.network
             Status = NetworkCallStatus.Sent;
             
             int timeOutMs = responseListener != null ? responseListener.TimeoutMilliseconds : defaultTimeOutMs;
-            DateTime now = DateTime.UtcNow;
-            ExpiryTime = now.AddMilliseconds(timeOutMs > 0 ? timeOutMs : defaultTimeOutMs);
+            ExpiryTime = DateTime.UtcNow.AddMilliseconds(timeOutMs > 0 ? timeOutMs : defaultTimeOutMs);
 	        
 	        NetworkConfiguration config = network.Config;
 
