@@ -1,6 +1,6 @@
 namespace com.torvinex.network
 {
-    // Enumeration of all errors which may be sent to callbacks through NetworkListener.OnNetworkFatalError
+    // Enumeration of all errors which may be sent to callbacks through INetwork.OnFatalError
     public enum NetworkErrorType
     {
         UNKNOWN = 0,
